@@ -84,7 +84,7 @@ class Setup
 
     static byte[] ExtractAppendedZip()
     {
-        string exePath = Process.GetCurrentProcess().MainModule.FileName;
+        string exePath = System.Reflection.Assembly.GetEntryAssembly().Location;
         using (FileStream fs = File.OpenRead(exePath))
         {
             long fileLen = fs.Length;
