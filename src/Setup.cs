@@ -170,12 +170,12 @@ class Setup
     {
         string programs = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Sample Vendor");
         Directory.CreateDirectory(programs);
-        string done = Path.Combine(programs, AppTitle + ".lnk");
+        string lnk = Path.Combine(programs, AppTitle + ".lnk");
         string bat = Path.Combine(installRoot, "start.bat");
         // Single quotes are doubled because each value sits inside a PowerShell single-quoted
         // string.
         string ps =
-            "$ws=New-Object -ComObject WScript.Shell; $s=$ws.CreateShortcut('" + done.Replace("'", "''") + "'); " +
+            "$ws=New-Object -ComObject WScript.Shell; $s=$ws.CreateShortcut('" + lnk.Replace("'", "''") + "'); " +
             "$s.TargetPath='" + bat.Replace("'", "''") + "'; $s.WorkingDirectory='" + installRoot.Replace("'", "''") + "'; $s.WindowStyle=1; $s.Description='" + AppTitle.Replace("'", "''") + "'; $s.Save()";
         ProcessStartInfo psi = new ProcessStartInfo();
         psi.FileName = "powershell.exe";
