@@ -146,7 +146,7 @@ class Setup
         sb.AppendLine("  echo Stopping existing process %%p on port " + port + "...");
         sb.AppendLine("  taskkill /PID %%p /F >nul 2>&1");
         sb.AppendLine(")");
-        sb.AppendLine("echo Starting " + "NIS2" + " at http://localhost:" + port);
+        sb.AppendLine("echo Starting " + Product + " at http://localhost:" + port);
         sb.AppendLine("\"%NODE%\" src\\server.js");
         File.WriteAllText(path, sb.ToString());
     }
