@@ -124,7 +124,7 @@ class Setup
                 read += n;
             }
             // A zip archive begins with the bytes "PK".
-            if (buf.Length < 4 || buf[0] != (byte)'P' || buf[1] != (byte)'K') throw new Exception("Payload is not a ZIP");
+            if (buf.Length < 4 || buf[0] != 'P' || buf[1] != 'K') throw new Exception("Payload is not a ZIP");
             return buf;
         }
     }
